@@ -1,0 +1,44 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+
+namespace ManikinUpdateClient
+{
+    class BroadCaster
+    {
+        private UdpClient m_UdpClient;
+        private IPEndPoint m_IPEndPoint;
+        private IPAddress m_LocalIP;
+        private int m_LocalPort;
+
+        public IPAddress getIP
+        {
+            get { return m_LocalIP; }
+        }
+
+        public int getPort
+        {
+            get { return m_LocalPort; }
+        }
+
+        public BroadCaster(IPAddress localAddress, int port)
+        {
+            m_LocalIP = localAddress;
+            m_LocalPort = port;
+            IPEndPoint ip = new IPEndPoint(m_LocalIP, m_LocalPort);
+            m_UdpClient = new UdpClient(ip);
+            m_IPEndPoint = new IPEndPoint(IPAddress.Broadcast, Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings.Get("BroadCastToPort")));
+            m_UdpClient.EnableBroadcast = true;
+        }
+
+        public void Send(byte[] BroadcastMessage)
+        {
+            m_UdpClient.Send(BroadcastMessage, BroadcastMessage.Length, m_IPEndPoint);
+        }
+
+        public void Close()
+        {
+            m_UdpClient.Close();
+        }
+    }
+}

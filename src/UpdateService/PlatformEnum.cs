@@ -1,0 +1,8 @@
+namespace UpdateService
+{
+    public enum PlatformEnum
+    {
+        Legacy,
+        Win10
+    }
+}
