@@ -1,4 +1,3 @@
-using LLEAPSimulatorUpdateClient.Memory;
 using System;
 using System.Windows;
 using System.Windows.Threading;
@@ -9,12 +8,10 @@ using Lleap.Simulator.Update.Library;
 using System.Runtime.Remoting;
 using System.Reflection;
 using System.Diagnostics.CodeAnalysis;
-using Laerdal.Events.Models.Common;
 using Laerdal.Events.Models.Enums;
 using Lleap.EventHub.Handler.Services.LleapEventHubHandler;
 using Lleap.Simulator.Update.Common;
 using Lleap.Ui.Base;
-using Context = Laerdal.Events.Models.Common.Context;
 using Lleap.Common.Logger;
 
 namespace LLEAPSimulatorUpdateClient

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Net;
-using UpdateClientLibrary;
 using UpdateService;
 using LLEAPSimulatorUpdateClient.UserInterface;
 using Lleap.Common.CertificateManager;

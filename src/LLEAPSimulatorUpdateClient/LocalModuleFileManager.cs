@@ -10,7 +10,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Serialization;
 using Helpers_CS;
-using Zalrevel.Lleap.Update.Client.Models.UpdateInstaller;
 using LLEAPSimulatorUpdateClient.Helpers;
 using Lleap.Simulator.Update.Library;
 

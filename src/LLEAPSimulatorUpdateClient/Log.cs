@@ -100,7 +100,7 @@ namespace LLEAPSimulatorUpdateClient
 
         private static Configuration GetLoggerConfiguration()
         {
-            var nameValueCollection = ConfigurationManager.AppSettings;
+            var nameValueCollection = new System.Collections.Specialized.NameValueCollection(ConfigurationManager.AppSettings);
 
             var baseFolders = new ConfigStore(null).Build<SharedConfigurations.IBaseFolders>();
 

@@ -1,4 +1,3 @@
-using Lleap.Simulator.Update.Client.Utilities;
 using Lleap.Simulator.Update.Library;
 using LLEAPSimulatorUpdateClient.Helpers;
 using LLEAPSimulatorUpdateClient.UserInterface;
@@ -6,7 +5,7 @@ using Lleap.EventHub.Handler.Services.LleapEventHubHandler;
 using Lleap.Ui.Base;
 using ManikinUpdateClient;
 using Microsoft.Win32;
-using mDNSServices;
+using Enums = Lleap.Simulator.Update.Library.Enums;
 using Serilog;
 using System;
 using System.Collections.Generic;

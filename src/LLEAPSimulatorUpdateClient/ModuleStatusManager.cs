@@ -40,6 +40,11 @@ namespace LLEAPSimulatorUpdateClient
         public static readonly string Module_LLEAP = "LLEAP";
 
         /// <summary>
+        /// The module id of the .NET setup package installed before LLEAP.
+        /// </summary>
+        public static readonly string Module_DotNet = "DotNet Setup";
+
+        /// <summary>
         /// The lowest LLEAP version given the Q7 label.
         /// </summary>
         public static readonly Version Q7_MinimumVersion = new Version(8, 7, 1, 0);
@@ -536,20 +541,20 @@ namespace LLEAPSimulatorUpdateClient
             if (batteriesStats.Batt1ConnStat == 0 && batteriesStats.Batt1RelativeChargeState == 0 && batteriesStats.Batt1TimeToEmpty == 0 &&
                 batteriesStats.Batt2ConnStat == 0 && batteriesStats.Batt2RelativeChargeState == 0 && batteriesStats.Batt2TimeToEmpty == 0)
             {
-                return PowerStatusEnum.external;
+                return PowerStatusEnum.Connected;
             }
 
             if (batteriesStats.Batt1ConnStat == 1 || batteriesStats.Batt2ConnStat == 1)
             {
-                return PowerStatusEnum.external;
+                return PowerStatusEnum.Connected;
             }
 
             if (batteriesStats.Batt1ConnStat == 0 || batteriesStats.Batt2ConnStat == 0)
             {
-                return PowerStatusEnum.battery;
+                return PowerStatusEnum.NotConnected;
             }
 
-            return PowerStatusEnum.unknown;
+            return PowerStatusEnum.UnKnown;
         }
 
 
@@ -954,7 +959,7 @@ namespace LLEAPSimulatorUpdateClient
                         }
                         viewmodel.IsCloseAllowed = true;
                     }
-                    else if (!serviceStatus.servicing_status.windows_license_activation_running)
+                    else if (serviceStatus.servicing_status.windows_license_activation_running)
                     {
                         viewmodel.WinUpdateStatusText = Resources.Servicing_RunningWindowsLicenseActivation;
                         viewmodel.IsCloseAllowed = true;

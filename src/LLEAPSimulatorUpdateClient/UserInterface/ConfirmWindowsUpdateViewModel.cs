@@ -117,7 +117,7 @@ namespace LLEAPSimulatorUpdateClient.UserInterface
         public string TipString { get; set; }
 
         /// <summary>
-        /// The maintenance option is only visible for a known manikin version older than Q7Version;
+        /// The maintenance option is only visible for a known manikin version older than Q7_MinimumVersion;
         /// a null version hides it.
         /// </summary>
         public ConfirmWindowsUpdateViewModel(AvailableWindowsUpdatesSummary updates, Func<AvailableWindowsUpdatesSummary> updateSearcher, bool isStandAloneUpdate, Version manikinVersion)
@@ -125,7 +125,7 @@ namespace LLEAPSimulatorUpdateClient.UserInterface
             _IsStandAloneUpdate = isStandAloneUpdate;
             _summary = updates;
             _searcher = updateSearcher;
-            IncludeMaintenanceVisibility = manikinVersion != null && manikinVersion < CommonConstants.Q7Version ? Visibility.Visible : Visibility.Collapsed;
+            IncludeMaintenanceVisibility = manikinVersion != null && manikinVersion < ModuleStatusManager.Q7_MinimumVersion ? Visibility.Visible : Visibility.Collapsed;
         }
 
         public void OnShow()

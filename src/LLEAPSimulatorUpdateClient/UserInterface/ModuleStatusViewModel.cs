@@ -865,7 +865,7 @@ namespace LLEAPSimulatorUpdateClient.UserInterface
             SimulatorSerial = "123456789";
             LLEAPVersionAvailable = "7.1.0.0";
             IsProgressShown = true;
-            this.ServerState = ServiceStatusEnum.Idle;
+            this.ServerState = ServiceStatusEnum.idle;
             ModuleViewModel LLEAP = new ModuleViewModel()
             {
                 IDModule = "LLEAP",

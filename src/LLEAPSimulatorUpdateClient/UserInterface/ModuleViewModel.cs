@@ -1,5 +1,4 @@
 using Lleap.Simulator.Update.Library;
-using LLEAPSimulatorUpdateClient.Communications;
 using LLEAPSimulatorUpdateClient.Helpers;
 using LLEAPSimulatorUpdateClient.Properties;
 using System;
