@@ -76,7 +76,7 @@ namespace LLEAPSimulatorUpdateClient
             protected override WebRequest GetWebRequest(Uri uri)
             {
                 var w = base.GetWebRequest(uri);
-                w.Timeout = this.DefaultTimeoutSeconds;
+                w.Timeout = this.DefaultTimeoutSeconds * 1000;
                 return w;
             }
 

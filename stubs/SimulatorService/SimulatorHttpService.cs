@@ -65,7 +65,8 @@ namespace SimulatorService
             string body;
             try
             {
-                if (!_state.IsAuthorized(request.Headers["Authorization"]))
+                // The server time is open to all: a client needs it to make its one-time password.
+                if (path != "api/status/servertime" && !_state.IsAuthorized(request.Headers["Authorization"]))
                 {
                     code = 401;
                     body = "";
