@@ -27,7 +27,14 @@ namespace UpdateService
                                                                                  + ConfigurationManager.AppSettings.Get("RemotingTCPChannelPort") + "/UpdateService");
 
             IDictionary props = ChannelServices.GetChannelSinkProperties(remObj);
-            props["timeout"] = TimeSpan.FromSeconds(timeoutSeconds).TotalMilliseconds;
+            try
+            {
+                props["timeout"] = TimeSpan.FromSeconds(timeoutSeconds).TotalMilliseconds;
+            }
+            catch (NotSupportedException)
+            {
+                // Mono's channel sink properties cannot be set; the channel keeps its own timeout there.
+            }
         }
 
         public bool SelectModule(string ModuleName)

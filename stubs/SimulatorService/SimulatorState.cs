@@ -83,6 +83,14 @@ namespace SimulatorService
             }
         }
 
+        public T Read<T>(Func<ServiceStatusDto, T> read)
+        {
+            lock (_lock)
+            {
+                return read(_status);
+            }
+        }
+
         public string LastInstallJson()
         {
             lock (_lock)

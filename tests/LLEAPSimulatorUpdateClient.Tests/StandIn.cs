@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -10,14 +11,15 @@ using SimulatorService;
 namespace LLEAPSimulatorUpdateClient.Tests
 {
     /// <summary>
-    /// The simulator stand-in on a free 127.0.0.1 port, with the state shipped beside it.
+    /// The simulator stand-in on a free 127.0.0.1 port, with the state shipped beside it; its old
+    /// remoting side, when asked for, is on the port the client's RemotingTCPChannelPort names.
     /// </summary>
     internal sealed class StandIn : IDisposable
     {
         public const string Name = "SimMan3G-Standin";
         private readonly SimulatorHttpService _http;
 
-        public StandIn(string lleapVersion = null)
+        public StandIn(string lleapVersion = null, bool remoting = false)
         {
             var status = JsonConvert.DeserializeObject<ServiceStatusDto>(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "state.json")));
             if (lleapVersion != null)
@@ -25,11 +27,18 @@ namespace LLEAPSimulatorUpdateClient.Tests
                 status.modules.First(m => m.idmodule == "LLEAP").version = lleapVersion;
             }
             Port = FreePort();
-            _http = new SimulatorHttpService(new SimulatorState(status), Port);
+            var state = new SimulatorState(status);
+            _http = new SimulatorHttpService(state, Port);
             _http.Start();
+            if (remoting)
+            {
+                Remoting = new SimulatorRemotingService(state, int.Parse(ConfigurationManager.AppSettings["RemotingTCPChannelPort"]));
+            }
         }
 
         public int Port { get; }
+
+        public SimulatorRemotingService Remoting { get; }
 
         public API Api(string sec = "", string name = Name) => new API("127.0.0.1", name, Port, sec);
 
@@ -37,7 +46,11 @@ namespace LLEAPSimulatorUpdateClient.Tests
 
         public ModuleStatusModel Module(string idmodule) => Status().modules.First(m => m.idmodule == idmodule);
 
-        public void Dispose() => _http.Dispose();
+        public void Dispose()
+        {
+            _http.Dispose();
+            Remoting?.Dispose();
+        }
 
         internal static int FreePort()
         {
