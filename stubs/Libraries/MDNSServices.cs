@@ -28,7 +28,6 @@ namespace MDNSServices
     /// </summary>
     public class MDNSServiceItem
     {
-        public string InstanceName { get; set; }
         public string HostNameWithoutDomain { get; set; }
         public int Port { get; set; }
         public Dictionary<string, string> TxtDictionary { get; set; } = new Dictionary<string, string>();
@@ -46,6 +45,7 @@ namespace MDNSServices
         private readonly List<string> _serviceTypes;
         private readonly Dictionary<string, MDNSServiceItem> _services = new Dictionary<string, MDNSServiceItem>();
         private readonly Dictionary<string, IPAddress> _hostAddresses = new Dictionary<string, IPAddress>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, string> _serviceHosts = new Dictionary<string, string>();
         private UdpClient _socket;
         private Timer _queryTimer;
 
@@ -149,7 +149,7 @@ namespace MDNSServices
                     var host = srv.Target.ToString();
                     service.HostNameWithoutDomain = host.EndsWith(".local", StringComparison.OrdinalIgnoreCase) ? host.Substring(0, host.Length - ".local".Length) : host;
                     service.Port = srv.Port;
-                    service.Addresses = _hostAddresses.TryGetValue(host, out var address) ? new List<MDNSAddress> { new MDNSAddress { IPAddress = address } } : service.Addresses;
+                    _serviceHosts[srv.Name.ToString()] = host;
                 }
                 foreach (var txt in records.OfType<TextResourceRecord>())
                 {
@@ -159,6 +159,14 @@ namespace MDNSServices
                         service.TxtDictionary[entry[0]] = entry.Length > 1 ? entry[1] : "";
                     }
                 }
+                // A host's address may come in another answer than its service's SRV record.
+                foreach (var serviceHost in _serviceHosts)
+                {
+                    if (_hostAddresses.TryGetValue(serviceHost.Value, out var address))
+                    {
+                        _services[serviceHost.Key].Addresses = new List<MDNSAddress> { new MDNSAddress { IPAddress = address } };
+                    }
+                }
             }
         }
 
@@ -166,7 +174,7 @@ namespace MDNSServices
         {
             if (!_services.TryGetValue(instanceName, out var service))
             {
-                service = new MDNSServiceItem { InstanceName = instanceName };
+                service = new MDNSServiceItem();
                 _services[instanceName] = service;
             }
             return service;
