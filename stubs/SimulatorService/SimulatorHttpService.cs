@@ -125,7 +125,8 @@ namespace SimulatorService
                     _state.Prepare(int.Parse(query["seconds"] ?? "0"));
                     return "";
                 case "POST api/install/enableservicemodeupdates":
-                    _state.SetServiceModeUpdates(bool.Parse(query["enable"]));
+                    // Accepted; nothing the stand-in reports depends on it.
+                    bool.Parse(query["enable"]);
                     return "";
                 case "POST api/install/automaticwindowsupdate":
                     return JsonConvert.SerializeObject(_state.AutomaticWindowsUpdate((AUOptions)Enum.Parse(typeof(AUOptions), query["auOptions"])));

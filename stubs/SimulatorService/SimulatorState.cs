@@ -42,8 +42,6 @@ namespace SimulatorService
             return new SimulatorState(JsonConvert.DeserializeObject<ServiceStatusDto>(File.ReadAllText(path)));
         }
 
-        public bool ServiceModeUpdates { get; private set; }
-
         /// <summary>
         /// A client that sends basic authentication must be user lsuc with the simulator's name or
         /// the one-time password made from it (this step, the one before or the one after).
@@ -114,11 +112,6 @@ namespace SimulatorService
                 _automaticWindowsUpdate = set ?? _automaticWindowsUpdate;
                 return new WindowsUpdateStatusDto { AUOptions = _automaticWindowsUpdate };
             }
-        }
-
-        public void SetServiceModeUpdates(bool enable)
-        {
-            ServiceModeUpdates = enable;
         }
 
         /// <summary>
