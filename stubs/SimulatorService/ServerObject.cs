@@ -8,6 +8,7 @@ using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
 using System.Threading;
 using Lleap.Simulator.Update.Library;
+using Lleap.Simulator.Update.Library.Enums;
 using SimulatorService;
 
 namespace UpdateService
@@ -27,6 +28,7 @@ namespace UpdateService
         private byte[] _received = new byte[0];
         private int _installSize;
         private int _progress;
+        private bool _installing;
         private string _networkProfile = "";
         private int _callsAway;
 
@@ -82,6 +84,7 @@ namespace UpdateService
             {
                 _installSize = _received.Length;
                 _progress = 0;
+                _installing = true;
                 return $"{_installSize};{_module}";
             }
         }
@@ -92,12 +95,21 @@ namespace UpdateService
             lock (_lock)
             {
                 var reported = _progress;
+                if (_installing && reported >= _installSize)
+                {
+                    // The installation is complete: the simulator reboots to finish it.
+                    _installing = false;
+                    _callsAway = CallsWhileRebooting;
+                }
                 _progress = Math.Min(_installSize, _progress + Math.Max(1, _installSize / ProgressSteps));
                 return reported.ToString();
             }
         }
 
-        public void rebootBaseBoard() => Reboot();
+        /// <summary>
+        /// The base board is a board inside the simulator: restarting it leaves the update service answering.
+        /// </summary>
+        public void rebootBaseBoard() => Answering();
 
         public void rebootSOM() => Reboot();
 
@@ -105,9 +117,27 @@ namespace UpdateService
         {
             Answering();
             Scripts.Add(script);
-            result = "";
+            result = _state.Read(status => DotNetAnswer(status.modules.FirstOrDefault(m => m.idmodule == "DotNet Setup")));
             error = "";
             return true;
+        }
+
+        /// <summary>
+        /// Every (opaque) script is answered with what the simulator shows of .NET: while DotNet Setup
+        /// is queued or installing, its setup folder still holds the post-boot step; otherwise the
+        /// registry line of its version.
+        /// </summary>
+        private static string DotNetAnswer(ModuleStatusModel dotNet)
+        {
+            if (dotNet == null)
+            {
+                return "";
+            }
+            if (dotNet.action_in_progress == InstallationStateEnum.queued.ToString() || dotNet.action_in_progress == InstallationStateEnum.installing.ToString())
+            {
+                return "postBootSetup.bat\r\n";
+            }
+            return $"    Version    REG_SZ    {dotNet.version}\r\n";
         }
 
         public string GetSOMImageVersion() => Read(status => status.software_environment_version);

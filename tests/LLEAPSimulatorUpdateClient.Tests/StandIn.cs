@@ -19,12 +19,16 @@ namespace LLEAPSimulatorUpdateClient.Tests
         public const string Name = "SimMan3G-Standin";
         private readonly SimulatorHttpService _http;
 
-        public StandIn(string lleapVersion = null, bool remoting = false)
+        public StandIn(string lleapVersion = null, bool remoting = false, string dotNetVersion = null)
         {
             var status = JsonConvert.DeserializeObject<ServiceStatusDto>(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "state.json")));
             if (lleapVersion != null)
             {
                 status.modules.First(m => m.idmodule == "LLEAP").version = lleapVersion;
+            }
+            if (dotNetVersion != null)
+            {
+                status.modules.First(m => m.idmodule == "DotNet Setup").version = dotNetVersion;
             }
             Port = FreePort();
             var state = new SimulatorState(status);
