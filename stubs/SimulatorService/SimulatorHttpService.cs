@@ -169,21 +169,32 @@ namespace SimulatorService
         }
 
         /// <summary>
-        /// The files of a multipart/form-data body (its parts that name a filename).
+        /// The files of a PUT body: the parts of a multipart/form-data body that name a filename;
+        /// any other body that is not empty is the one attached file (Mono's WebClient sends a PUT file raw).
+        /// An empty body attaches no file.
         /// </summary>
         private static IList<byte[]> ReadFiles(HttpListenerRequest request)
         {
             var files = new List<byte[]>();
-            var boundaryParameter = (request.ContentType ?? "").Split(';').Select(p => p.Trim()).FirstOrDefault(p => p.StartsWith("boundary=", StringComparison.OrdinalIgnoreCase));
-            if (boundaryParameter == null)
-            {
-                return files;
-            }
             byte[] body;
             using (var buffer = new MemoryStream())
             {
                 request.InputStream.CopyTo(buffer);
                 body = buffer.ToArray();
+            }
+            var contentType = (request.ContentType ?? "").Split(';').Select(p => p.Trim()).ToList();
+            if (!contentType[0].Equals("multipart/form-data", StringComparison.OrdinalIgnoreCase))
+            {
+                if (body.Length > 0)
+                {
+                    files.Add(body);
+                }
+                return files;
+            }
+            var boundaryParameter = contentType.FirstOrDefault(p => p.StartsWith("boundary=", StringComparison.OrdinalIgnoreCase));
+            if (boundaryParameter == null)
+            {
+                return files;
             }
             var delimiter = Encoding.ASCII.GetBytes("--" + boundaryParameter.Substring("boundary=".Length).Trim('"'));
             var headerEnd = Encoding.ASCII.GetBytes("\r\n\r\n");

@@ -38,6 +38,30 @@ namespace LLEAPSimulatorUpdateClient.Tests
         }
 
         [Fact]
+        public void OldSimulator_InstallsThroughTheWebClientApiThatGetStatusHandsOver()
+        {
+            using (var files = new TestFiles())
+            using (var standIn = new StandIn("8.6.0.20"))
+            {
+                var local = new LocalModuleFileManager().AddCustomFile(files.Write("SAP0600080801_5.exe", 70000));
+                API api = null;
+                standIn.Api().GetStatus(handedOver => api = handedOver).Wait();
+                Assert.IsType<WebClientAPI>(api);
+
+                Assert.True(api.UploadSingleManifest(local.idmodule, local.ManifestPath, null).IsSuccessful);
+                Assert.True(api.UploadSinglePayload(local.idmodule, local.PayloadPath, null).IsSuccessful);
+                api.PostInstallStartAsync().Wait();
+                var states = new List<string>();
+                for (var i = 0; i < 3; i++)
+                {
+                    var lleap = api.GetStatus().Result.modules.Find(m => m.idmodule == "LLEAP");
+                    states.Add($"{lleap.action_in_progress}:{lleap.action_executed}:{lleap.version}");
+                }
+                Assert.Equal(new[] { "queued:False:8.6.0.20", "installing:False:8.6.0.20", ":True:8.8.1.5" }, states);
+            }
+        }
+
+        [Fact]
         public void RefusedUploads_BecomeTheResourceTexts()
         {
             using (var files = new TestFiles())
