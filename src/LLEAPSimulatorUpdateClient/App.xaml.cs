@@ -92,7 +92,7 @@ namespace LLEAPSimulatorUpdateClient
                 int lastProgress = 0;
                 var manifest = InstallationPackageManifest.CreateFromFile(file);
                 api.GetStatus((newAPI)=> { api = newAPI; }).Wait();
-                api.UploadSingleManifest(manifest.idpackage, file,
+                var uploaded = api.UploadSingleManifest(manifest.idpackage, file,
                     i => {
                         if(i != lastProgress)
                         {
@@ -100,13 +100,13 @@ namespace LLEAPSimulatorUpdateClient
                             Log.Info("Progress: "+i+" %");
                         }
                     });
-                Log.Info("Upload done");
+                Log.Info(uploaded.IsSuccessful ? "Upload done" : "Upload failed: " + uploaded.Message);
             }
             if (payloadUpload)
             {
                 int lastProgress = 0;
                 api.GetStatus((newAPI) => { api = newAPI; }).Wait();
-                api.UploadSinglePayload(idpackage, file,
+                var uploaded = api.UploadSinglePayload(idpackage, file,
                     i => {
                         if (i != lastProgress)
                         {
@@ -114,7 +114,7 @@ namespace LLEAPSimulatorUpdateClient
                             Log.Info("Progress: " + i + " %");
                         }
                     });
-                Log.Info("Upload done");
+                Log.Info(uploaded.IsSuccessful ? "Upload done" : "Upload failed: " + uploaded.Message);
             }
             this.Exit += App_Exit;
         }

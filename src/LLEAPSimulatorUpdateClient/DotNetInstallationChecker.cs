@@ -103,7 +103,7 @@ namespace LLEAPSimulatorUpdateClient
         {
             try
             {
-                await Task.Run(() =>
+                return await Task.Run(() =>
                 {
                     Log.Info("DotNetInstallationChecker: Removing DotNet Setup.xml file");
 
@@ -111,15 +111,14 @@ namespace LLEAPSimulatorUpdateClient
                     {
                         Log.Info("DotNetInstallationChecker: Removing all files from the DotNetSetup folder");
 
-                        LegacyRemoting.RunScript(_scriptRunnerDeleteDotNetFiles, SCRIPT_REMOVAL_TIMEOUT, out string _, out string _);
+                        var deleted = LegacyRemoting.RunScript(_scriptRunnerDeleteDotNetFiles, SCRIPT_REMOVAL_TIMEOUT, out string _, out string _);
 
                         Log.Info("DotNetInstallationChecker: Restarting LLEAPSUS");
 
-                        LegacyRemoting.RunScript(_scriptRunnerRestartService, SCRIPT_REMOVAL_TIMEOUT, out string _, out string _);
+                        return LegacyRemoting.RunScript(_scriptRunnerRestartService, SCRIPT_REMOVAL_TIMEOUT, out string _, out string _) && deleted;
                     }
+                    return false;
                 });
-
-                return true;
             }
             catch (System.Exception ex)
             {

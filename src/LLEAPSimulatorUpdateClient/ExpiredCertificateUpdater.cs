@@ -51,7 +51,8 @@ internal class ExpiredCertificateUpdater
                                   && issuer.Contains("CN=DigiCert Trusted G4 Code Signing RSA4096 SHA384 2021 CA1")
                                   && subject.Contains(expectedSubject);
 
-            bool hasSecureSoftwareManagerSignature = issuer.Contains("CN=DigiCert Private Shared Code Signing RSA Issuing CA")
+            bool hasSecureSoftwareManagerSignature = isTrusted
+                                                     && issuer.Contains("CN=DigiCert Private Shared Code Signing RSA Issuing CA")
                                                      && issuer.Contains("OU=Secure Software Manager")
                                                      && subject.Contains(expectedSubject);
 
@@ -199,18 +200,20 @@ internal class ExpiredCertificateUpdater
                 Log.Info("Service restarted");
             }
 
+            var gotService = false;
             for (var i = 0; i < 100; i++)
             {
                 try
                 {
-                    if (api.GetStatus().Wait(5000))
+                    gotService = api.GetStatus().Wait(5000);
+                    if (gotService)
                         break;
                 }
                 catch { }
                 System.Threading.Thread.Sleep(3000);
                 Log.Info("Waiting for service...");
             }
-            Log.Info("Got the service back");
+            Log.Info(gotService ? "Got the service back" : "The service did not come back");
         }
         catch (Exception e)
         {

@@ -265,7 +265,7 @@ internal class LocalModuleFileManager
                 md5Hash = md5,
                 name = firmware,
                 updater = FirmwareDefines.GetUpdaterFromFilename(payloadFileName),
-                version = GetVersionFromPayload(payloadFileName).ToString()
+                version = GetVersionFromPayload(path).ToString()
             };
             var installationPackageManifest = new InstallationPackageManifest
             {
@@ -381,14 +381,14 @@ internal class LocalModuleFileManager
         }
 
         // Try .exe first (existing behavior for backwards compatibility)
-        var exePath = xmlFilePath.Replace("xml", "exe").Replace("XML", "exe");
+        var exePath = Path.ChangeExtension(xmlFilePath, "exe");
         if (File.Exists(exePath))
         {
             return exePath;
         }
 
         // Try .msi as fallback
-        var msiPath = xmlFilePath.Replace("xml", "msi").Replace("XML", "msi");
+        var msiPath = Path.ChangeExtension(xmlFilePath, "msi");
         if (File.Exists(msiPath))
         {
             return msiPath;

@@ -381,6 +381,7 @@ namespace LLEAPSimulatorUpdateClient
                     if (cancelOperation)
                     {
                         Log.Info("Cancel operation due to user cancel or lack of updates available");
+                        State = MainViewState.Idle;
                         return;
                     }
 
@@ -477,6 +478,7 @@ namespace LLEAPSimulatorUpdateClient
                     if (cancelOperation)
                     {
                         Log.Info("Cancel operation due to user cancel");
+                        State = MainViewState.Idle;
                         return;
                     }
 
@@ -1422,7 +1424,7 @@ namespace LLEAPSimulatorUpdateClient
 
                             var port = discovered.Value.Port;
                             // mDNS records without a port fall back to the port after ':' in the
-                            // current host; otherwise the port stays 0.
+                            // current host, else to the current API's port.
                             if (port == 0)
                             {
                                 try
@@ -1430,6 +1432,10 @@ namespace LLEAPSimulatorUpdateClient
                                     if (_api.GetHost().Contains(":"))
                                     {
                                         port = int.Parse(_api.GetHost().Substring(_api.GetHost().IndexOf(":") + 1));
+                                    }
+                                    else
+                                    {
+                                        port = _api.GetPort();
                                     }
                                 }
                                 catch

@@ -373,8 +373,9 @@ namespace LLEAPSimulatorUpdateClient
                             {
                                 Log.Info($"Got 401 Unauthorized from server when calling {nameof(API.GetStatusLastInstall)} from client of type {api.GetType()}");
                                 // On 401 the callback gets a new API for the same host, port and
-                                // sec value. State is left as it is on this path.
+                                // sec value.
                                 onStatusResultCallback?.Invoke(new API(api.GetHost(), api.GetHostName(), api.GetPort(), api.GetSec()));
+                                State = ModuleStatusManagerState.Idle;
                                 return;
                             }
                             catch (Exception exc)
@@ -444,7 +445,7 @@ namespace LLEAPSimulatorUpdateClient
                             catch (Exception exc2)
                             {
                                 State = ModuleStatusManagerState.Idle;
-                                Log.Error(exc, $"Error3 in ModuleStatusManager.Update.OnError");
+                                Log.Error(exc2, $"Error3 in ModuleStatusManager.Update.OnError");
                                 _haveFailedNormalAPI = true;
                             }
                         }
@@ -484,7 +485,11 @@ namespace LLEAPSimulatorUpdateClient
                 throw exc;
             }
 
-            State = ModuleStatusManagerState.Idle;
+            // A started request's continuation returns State to Idle itself.
+            if (api == null)
+            {
+                State = ModuleStatusManagerState.Idle;
+            }
         }
 
 
@@ -569,12 +574,13 @@ namespace LLEAPSimulatorUpdateClient
         }
 
         /// <summary>
-        /// Sets State without AssertStateAndSet, so it overrides any state. State is restored only
-        /// when the command succeeds. After an exception it stays at ExecutingCommand.
+        /// Sets State without AssertStateAndSet, so it overrides any state. State is restored when
+        /// the command ends, also after an exception.
         /// </summary>
         public void ExecuteCommand(Action command, ModuleStatusViewModel viewmodel)
         {
-            ModuleStatusManagerState curState = State;
+            // A poll still waiting for its answer ends in Idle, so Idle is restored after it.
+            ModuleStatusManagerState curState = State == ModuleStatusManagerState.UpdatingViewmodel ? ModuleStatusManagerState.Idle : State;
             State = ModuleStatusManagerState.ExecutingCommand;
             viewmodel.IsSimulatorIdle = false;
             new Task(() =>
@@ -587,6 +593,7 @@ namespace LLEAPSimulatorUpdateClient
                 catch (System.Exception exc)
                 {
                     Log.Error(exc, "Error executing command");
+                    State = curState;
                 }
 
             }).Start();
@@ -1218,8 +1225,7 @@ namespace LLEAPSimulatorUpdateClient
 
 
         /// <summary>
-        /// Runs only when the main view is idle and LLEAP is major 8 or later. Version.Parse throws
-        /// on an empty version, and the caller's dispatcher catch logs it.
+        /// Runs only when the main view is idle and LLEAP has a version of major 8 or later.
         /// </summary>
         private static void UpdateBaseboardCommunicationErrorStats(ModuleStatusViewModel viewmodel, ServiceStatusDto serviceStatus, ref bool communicationIssueShown)
         {
@@ -1231,7 +1237,7 @@ namespace LLEAPSimulatorUpdateClient
                     Log.Warning("lleapmod was null");
                     return;
                 }
-                if (Version.Parse(lleapmod.CurrentVersion).Major < 8)
+                if (!Version.TryParse(lleapmod.CurrentVersion, out Version lleapVersion) || lleapVersion.Major < 8)
                 {
                     return;
                 }

@@ -62,21 +62,27 @@ namespace LLEAPSimulatorUpdateClient
 
             if (scheme == "ss")
             {
-                System.Net.ServicePointManager.ServerCertificateValidationCallback = delegate (object message, System.Security.Cryptography.X509Certificates.X509Certificate cer, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors errors)
-                {
-                    return true;
-                };
+                // Only this client's requests accept the simulator's self-signed certificate.
+                _statusClient.AcceptSelfSigned = _actionClient.AcceptSelfSigned = _extendedTimeoutClient.AcceptSelfSigned = true;
             }
         }
 
         class CustomWebClient : WebClient
         {
             public int DefaultTimeoutSeconds = 2;
+            public bool AcceptSelfSigned;
 
             protected override WebRequest GetWebRequest(Uri uri)
             {
                 var w = base.GetWebRequest(uri);
                 w.Timeout = this.DefaultTimeoutSeconds * 1000;
+                if (AcceptSelfSigned && w is HttpWebRequest http)
+                {
+                    http.ServerCertificateValidationCallback = delegate (object message, System.Security.Cryptography.X509Certificates.X509Certificate cer, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors errors)
+                    {
+                        return true;
+                    };
+                }
                 return w;
             }
 
@@ -249,6 +255,10 @@ namespace LLEAPSimulatorUpdateClient
                     else
                     {
                         Log.Info($"Upload failed or timeout reached {timeoutms}ms");
+                        if (!r)
+                        {
+                            _actionClient.CancelAsync();
+                        }
                     }
                 }
                 catch (Exception ex)

@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using Xunit;
 
 namespace LLEAPSimulatorUpdateClient.Tests
@@ -13,6 +14,13 @@ namespace LLEAPSimulatorUpdateClient.Tests
                 var ex = Assert.Throws<InvalidOperationException>(() => new API("127.0.0.1", "sim", 443, sec));
                 Assert.Contains("Unknown security", ex.ToString());
             }
+        }
+
+        [Fact]
+        public void SelfSignedMode_LeavesOtherConnectionsChecked()
+        {
+            new WebClientAPI("127.0.0.1", "sim", 443, "ss,ba");
+            Assert.Null(ServicePointManager.ServerCertificateValidationCallback);
         }
 
         [Fact]

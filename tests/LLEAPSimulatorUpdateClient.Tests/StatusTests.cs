@@ -1,4 +1,8 @@
+using System;
+using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Lleap.Simulator.Update.Library;
 using LLEAPSimulatorUpdateClient.UserInterface;
 using Xunit;
@@ -45,6 +49,57 @@ namespace LLEAPSimulatorUpdateClient.Tests
                 Assert.Equal(4, status.modules.Count);
                 Assert.Equal(typeof(API), switchedTo.GetType());
             }
+        }
+
+        /// <summary>
+        /// A status request that stays open until the test answers it.
+        /// </summary>
+        private class PendingApi : API
+        {
+            public readonly TaskCompletionSource<ServiceStatusDto> Answer = new TaskCompletionSource<ServiceStatusDto>();
+            public int Requests;
+
+            public PendingApi() : base("127.0.0.1", StandIn.Name, StandIn.FreePort(), "")
+            {
+            }
+
+            public override Task<ServiceStatusDto> GetStatus(Action<API> updateAPICallback = null, int overrideTimeoutSeconds = 0)
+            {
+                Interlocked.Increment(ref Requests);
+                return Answer.Task;
+            }
+        }
+
+        [Fact]
+        public void Polling_WaitsForTheOpenRequest_AndGoesOnAfterACommandThatThrows()
+        {
+            var manager = new ModuleStatusManager();
+            var view = new ModuleStatusViewModel(null);
+            var api = new PendingApi();
+            manager.UpdateStatusFromServer(null, api, view);
+            manager.UpdateStatusFromServer(null, api, view);
+            Assert.Equal(1, api.Requests);
+
+            api.Answer.SetResult(new ServiceStatusDto { status = "idle" });
+            Assert.True(SpinWait.SpinUntil(() => { manager.UpdateStatusFromServer(null, api, view); return api.Requests == 2; }, TimeSpan.FromSeconds(30)));
+
+            // A command that starts while a poll waits for its answer, and throws.
+            var commanded = new ModuleStatusManager();
+            var polled = new PendingApi();
+            commanded.UpdateStatusFromServer(null, new PendingApi(), view);
+            commanded.ExecuteCommand(() => throw new InvalidOperationException("command failed"), view);
+            Assert.True(SpinWait.SpinUntil(() =>
+            {
+                try
+                {
+                    commanded.UpdateStatusFromServer(null, polled, view);
+                }
+                catch (FileNotFoundException)
+                {
+                    // While the command runs, a poll only refreshes the view, which needs WPF.
+                }
+                return polled.Requests == 1;
+            }, TimeSpan.FromSeconds(30)));
         }
 
         [Fact]
