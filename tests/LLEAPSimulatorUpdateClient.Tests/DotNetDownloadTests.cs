@@ -24,9 +24,11 @@ namespace LLEAPSimulatorUpdateClient.Tests
 
         /// <summary>
         /// Serves the two setup files on a free loopback port, then downloads them as the download
-        /// window does; the window's title at the end, null when it closed with success.
+        /// window does; the window's title at the end, null when it closed with success. With
+        /// holdXml, the downloaded XML is held open without sharing, as a scanner might, once the
+        /// EXE's download has started.
         /// </summary>
-        private static string Download(string exeHash, string targetFolder)
+        private static string Download(string exeHash, string targetFolder, bool holdXml = false)
         {
             var port = StandIn.FreePort();
             using (var server = new HttpListener())
@@ -58,6 +60,7 @@ namespace LLEAPSimulatorUpdateClient.Tests
                     new DownloadItem($"http://127.0.0.1:{port}/setup.exe", exeHash, DotNetFilesInfo.ExeFileName)
                 };
                 bool? closedWith = null;
+                FileStream held = null;
                 var ended = new ManualResetEventSlim();
                 var viewModel = new DownloadWindowViewModel(files, targetFolder, false, success => { closedWith = success; ended.Set(); });
                 viewModel.PropertyChanged += (sender, e) =>
@@ -66,11 +69,16 @@ namespace LLEAPSimulatorUpdateClient.Tests
                     {
                         ended.Set();
                     }
+                    if (holdXml && held == null && e.PropertyName == nameof(DownloadWindowViewModel.ProgressValue) && File.Exists(Path.Combine(targetFolder, DotNetFilesInfo.ExeFileName)))
+                    {
+                        held = new FileStream(Path.Combine(targetFolder, DotNetFilesInfo.XmlFileName), FileMode.Open, FileAccess.Read, FileShare.None);
+                    }
                 };
                 Assert.True(viewModel.ShowDownloadButton);
 
                 viewModel.DownloadCommand.Execute(null);
                 Assert.True(ended.Wait(TimeSpan.FromSeconds(60)));
+                held?.Dispose();
                 return closedWith == true ? null : viewModel.Title;
             }
         }
@@ -93,6 +101,15 @@ namespace LLEAPSimulatorUpdateClient.Tests
             {
                 Assert.Equal(Properties.Resources.DotNetDownloadTitle_Error_General, Download("0123456789abcdef0123456789abcdef", folder.Folder));
                 Assert.False(File.Exists(Path.Combine(folder.Folder, DotNetFilesInfo.ExeFileName)));
+            }
+        }
+
+        [Fact]
+        public void SetupFileThatCannotBeRead_EndsFailed()
+        {
+            using (var folder = new TestFiles())
+            {
+                Assert.Equal(Properties.Resources.DotNetDownloadTitle_Error_General, Download(Md5(Exe), folder.Folder, holdXml: true));
             }
         }
 

@@ -20,7 +20,7 @@ namespace LLEAPSimulatorUpdateClient.Helpers
             return (string) obj.GetValue(AutoScrollProperty);
         }
 
-        public static void SetAutoScroll(DependencyObject obj, bool value)
+        public static void SetAutoScroll(DependencyObject obj, string value)
         {
             obj.SetValue(AutoScrollProperty, value);
         }
@@ -38,9 +38,8 @@ namespace LLEAPSimulatorUpdateClient.Helpers
                     for (var i = 0; i < itemsControl.Items.Count; i++)
                     {
                         var itemToScrollTo = VisualTreeHelper.GetChild(itemsControl.ItemContainerGenerator.ContainerFromIndex(i) as ContentPresenter, 0) as FrameworkElement;
-                        // Reference comparison, so a tag matches only when it is the same object
-                        // as the new value, not merely an equal string.
-                        if (itemToScrollTo.Tag == e.NewValue)
+                        // A tag matches when it equals the new value.
+                        if (Equals(itemToScrollTo.Tag, e.NewValue))
                         {
                             // Entries already at least partly on screen are left where they are,
                             // so the view only moves when needed.

@@ -294,7 +294,7 @@ namespace LLEAPSimulatorUpdateClient.Helpers
                                 long totalRead = 0L;
                                 byte[] buffer = new byte[_bufferSize];
                                 long totalBytes = response.Content.Headers.ContentLength.GetValueOrDefault(-1);
-                                bool isMoreToRead = totalBytes > 0;
+                                bool isMoreToRead = true;
                                 while (isMoreToRead)
                                 {
                                     _cancellationTokenSource.Token.ThrowIfCancellationRequested();
@@ -312,18 +312,22 @@ namespace LLEAPSimulatorUpdateClient.Helpers
                                     }
                                     await fileStream.WriteAsync(buffer, 0, read);
                                     totalRead += read;
-                                    ProgressValue = (int)(100 * totalRead / totalBytes);
-                                    ProgressText = UserFriendlyByteText(totalRead) + " / " + UserFriendlyByteText(totalBytes);
+                                    if (totalBytes > 0)
+                                    {
+                                        ProgressValue = (int)(100 * totalRead / totalBytes);
+                                        ProgressText = UserFriendlyByteText(totalRead) + " / " + UserFriendlyByteText(totalBytes);
+                                    }
                                 }
                             }
                         }
                     }
                 }
-                VerifyDownloads();
+                await VerifyDownloads();
             }
             catch (OperationCanceledException)
             {
                 CommonLog.Info("The download was manually canceled");
+                CleanupDownloads();
             }
             catch (TimeoutException)
             {
@@ -378,7 +382,7 @@ namespace LLEAPSimulatorUpdateClient.Helpers
             SetState(DownloadWindowStateEnum.OfflineDevice);
         }
 
-        private async void VerifyDownloads()
+        private async Task VerifyDownloads()
         {
             CommonLog.Info("Verify downloads");
             bool failedVerification = false;

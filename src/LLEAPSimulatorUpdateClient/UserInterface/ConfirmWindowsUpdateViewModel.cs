@@ -46,6 +46,10 @@ namespace LLEAPSimulatorUpdateClient.UserInterface
             {
                 _includeMaintenance = value;
                 NotifyPropertyChanged(() => IncludeMaintenance);
+                if (_summary != null)
+                {
+                    UpdateTexts();
+                }
             }
         }
 
@@ -145,8 +149,7 @@ namespace LLEAPSimulatorUpdateClient.UserInterface
                 {
                     try
                     {
-                        // A null result from the searcher is treated as a search error; an
-                        // exception only gets logged, and IsCheckingForUpdates stays true.
+                        // A null result from the searcher, or an exception, is a search error.
                         _summary = _searcher.Invoke();
 
                         System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
@@ -165,6 +168,11 @@ namespace LLEAPSimulatorUpdateClient.UserInterface
                     catch (Exception ex)
                     {
                         Log.Error(ex, "Error trying to search for new windows updates");
+                        System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+                        {
+                            IsCheckingForUpdates = false;
+                            UpdateSearchError = true;
+                        }));
                     }
 
                 }).Start();

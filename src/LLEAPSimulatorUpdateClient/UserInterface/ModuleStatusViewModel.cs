@@ -1043,6 +1043,8 @@ namespace LLEAPSimulatorUpdateClient.UserInterface
         {
             Log.Info("SetDotNetForcedUpdate");
             //The DotNet Setup must be enforced..
+            // LLEAP is queued when it was selected, read before the forced flags are cleared below.
+            var lleapSelected = IsLLEAPSelected;
 
             foreach (var mod in Modules)
             {
@@ -1050,10 +1052,7 @@ namespace LLEAPSimulatorUpdateClient.UserInterface
                 // cleared here.
                 mod.ForcedUpdate = mod.IDModule == ModuleStatusManager.Module_DotNet;
                 
-                mod.ClientSideQueuedUpdate = mod.IDModule == ModuleStatusManager.Module_LLEAP && mod.IsUpdatePossible; // <-- WARNING!
-                //mod.IsUpdatePossible is currently broken, as the field is only updated and broadcast for modules with active status updates or service status updates.
-                //We haven't sent updated status for this one yet, since it's all handled clientside until the first LLEAP service start, 
-                //so we can't make assumptions based on that field.
+                mod.ClientSideQueuedUpdate = mod.IDModule == ModuleStatusManager.Module_LLEAP && lleapSelected;
                 Log.Info($"{mod} = forces: {mod.ForcedUpdate}, queued: {mod.ClientSideQueuedUpdate}, update possible: {mod.IsUpdatePossible}");
             }
 

@@ -229,6 +229,8 @@ namespace LLEAPSimulatorUpdateClient.UserInterface
                 this.NotifyPropertyChanged(() => State);
                 this.NotifyPropertyChanged(() => Progress);
                 this.NotifyPropertyChanged(() => Action);
+                this.NotifyPropertyChanged(() => IsProgressShown);
+                this.NotifyPropertyChanged(() => IsSuccess);
             }
         }
 
