@@ -189,16 +189,24 @@ namespace ManikinUpdateClient
 
         private void MulticastListener()
         {
-            IPAddress[] addressList = System.Net.Dns.GetHostAddresses(System.Net.Dns.GetHostEntry("localhost").HostName);
             MulticastReceiver MulRecv;
-            MulRecv = new MulticastReceiver();
-
-            foreach (IPAddress address in addressList)
+            try
             {
-                if (address.AddressFamily == AddressFamily.InterNetwork)
+                IPAddress[] addressList = System.Net.Dns.GetHostAddresses(System.Net.Dns.GetHostEntry("localhost").HostName);
+                MulRecv = new MulticastReceiver();
+
+                foreach (IPAddress address in addressList)
                 {
-                    MulRecv.JoinMulticastGroup(address);
+                    if (address.AddressFamily == AddressFamily.InterNetwork)
+                    {
+                        MulRecv.JoinMulticastGroup(address);
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Error joining the multicast group");
+                return;
             }
 
             while (!_ShouldStop)

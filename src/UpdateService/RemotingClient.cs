@@ -23,6 +23,7 @@ namespace UpdateService
             {
                 ChannelServices.RegisterChannel(new TcpChannel(), false);
             }
+            channel = (TcpChannel)ChannelServices.GetChannel("tcp");
             remObj = (ServerObject)Activator.GetObject(typeof(UpdateService.ServerObject), "tcp://" + serverIP.ToString() + ":"
                                                                                  + ConfigurationManager.AppSettings.Get("RemotingTCPChannelPort") + "/UpdateService");
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Net;
+using System.Runtime.Remoting.Channels;
 using System.Text;
 using Lleap.Simulator.Update.Library;
 using LLEAPSimulatorUpdateClient.Helpers;
@@ -38,6 +39,9 @@ namespace LLEAPSimulatorUpdateClient.Tests
                 Assert.ThrowsAny<System.Exception>(() => legacy.SelectModule("SOM"));
                 Assert.ThrowsAny<System.Exception>(() => legacy.GetProgressStatus());
                 Assert.True(legacy.SelectModule("SOM"));
+
+                legacy.unregisterChannel();
+                Assert.Null(ChannelServices.GetChannel("tcp"));
             }
         }
 
