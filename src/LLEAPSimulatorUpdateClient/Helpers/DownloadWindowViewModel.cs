@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Lleap.Ui.Base.Tools;
-using LLEAPSimulatorUpdateClient.Helpers;
 using CommonLog = Lleap.Common.Logger.Simulator.Log;
 
 namespace LLEAPSimulatorUpdateClient.Helpers
@@ -254,14 +253,14 @@ namespace LLEAPSimulatorUpdateClient.Helpers
 
         private string UserFriendlyByteText(long bytes)
         {
-            long num = bytes / 1000000;
-            if (num > 0)
+            long megabytes = bytes / 1000000;
+            if (megabytes > 0)
             {
-                if (num <= 1500)
+                if (megabytes <= 1500)
                 {
-                    return $"{num} MB";
+                    return $"{megabytes} MB";
                 }
-                return $"{(int)(num / 1000)} GB";
+                return $"{megabytes / 1000} GB";
             }
             return $"{bytes / 1000} kB";
         }
@@ -281,8 +280,7 @@ namespace LLEAPSimulatorUpdateClient.Helpers
             {
                 CommonLog.Info("Start downloads");
                 _cancellationTokenSource = new CancellationTokenSource();
-                DownloadItem[] files = _files;
-                foreach (DownloadItem item in files)
+                foreach (DownloadItem item in _files)
                 {
                     string filePath = Path.Combine(_targetFolder, item.LocalName);
                     using (HttpResponseMessage response = await _httpClient.GetAsync(item.Url, HttpCompletionOption.ResponseHeadersRead, _cancellationTokenSource.Token))
@@ -386,8 +384,7 @@ namespace LLEAPSimulatorUpdateClient.Helpers
         {
             CommonLog.Info("Verify downloads");
             bool failedVerification = false;
-            DownloadItem[] files = _files;
-            foreach (DownloadItem item in files)
+            foreach (DownloadItem item in _files)
             {
                 string filepath = Path.Combine(_targetFolder, item.LocalName);
                 if (!File.Exists(filepath))
@@ -424,8 +421,7 @@ namespace LLEAPSimulatorUpdateClient.Helpers
             }
             try
             {
-                DownloadItem[] files = _files;
-                foreach (DownloadItem item in files)
+                foreach (DownloadItem item in _files)
                 {
                     string filepath = Path.Combine(_targetFolder, item.LocalName);
                     File.Delete(filepath);

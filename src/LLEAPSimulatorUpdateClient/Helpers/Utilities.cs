@@ -15,8 +15,7 @@ namespace LLEAPSimulatorUpdateClient.Helpers
                 {
                     byte[] md5Data = md5.ComputeHash(stream);
                     StringBuilder builder = new StringBuilder(md5Data.Length * 2);
-                    byte[] array = md5Data;
-                    foreach (byte b in array)
+                    foreach (byte b in md5Data)
                     {
                         builder.AppendFormat("{0:x2}", b);
                     }
