@@ -83,9 +83,8 @@ namespace LLEAPSimulatorUpdateClient
                 }
             }
 
-            var dummyNoSslApi = new API(host, hostName, 443, sec);
-            API api = dummyNoSslApi;
-            Task.Run(async () => await dummyNoSslApi.TrySyncServerTime()).Wait(); //sync server time for TOTP
+            API api = new API(host, hostName, 443, sec);
+            Task.Run(async () => await api.TrySyncServerTime()).Wait(); //sync server time for TOTP
 
             if (manifestUpload)
             {

@@ -142,7 +142,7 @@ internal class ExpiredCertificateUpdater
 
             moveSuccess = false;
             // Retry up to 5 times
-            for (int ctry = 0; ctry < NUM_MOVE_COMMAND_RETRIES; ctry++)
+            for (int moveFilesTryCount = 0; moveFilesTryCount < NUM_MOVE_COMMAND_RETRIES; moveFilesTryCount++)
             {
                 if (rc.RunScript(item.IDModule == "LLEAP" ? lleapManifest : moveFilesUpdatePackageCommand, 30000, out var stdOut, out var stdErr))
                 {

@@ -550,9 +550,9 @@ namespace LLEAPSimulatorUpdateClient
                 _legacyRemoting.RunScript("Ov0UjOS8cLlj4ps0Ojq8/2N5Yih3721nly7Kq/6U1Q7hZjSV8cIvX9NpvZgqv6443GVBaJRbkjVRH89ktz+3VSzDgMCM4iViP1mEsSGgjeZZRcTTpELcvZNGAfUhl12LPpCd0RWFuP7ItH7MZ4KAxmBuMbKtaqx5jCTPJOWz1q6+ydAEsqvn2kwVHZjGbPddIOMaTLqcop41d3QxCJcYRgeeGCr2oxDWMDwG0QQmhiZoVfM12rHXJJgnzqlWos21", 3000, out output, out error);
                 if (output != null && output.Trim() != "")
                 {
-                    var din = output.Split(new string[] { ".exe" }, StringSplitOptions.RemoveEmptyEntries);
+                    var parts = output.Split(new string[] { ".exe" }, StringSplitOptions.RemoveEmptyEntries);
                     //Installation already in progress
-                    if (din.Length >= 4)
+                    if (parts.Length >= 4)
                     {
                         throw new InvalidOperationException("Installation already in progress");
                     }
@@ -560,9 +560,9 @@ namespace LLEAPSimulatorUpdateClient
                 _legacyRemoting.RunScript("Ov0UjOS8cLlj4ps0Ojq8/2N5Yih3721nly7Kq/6U1Q7hZjSV8cIvX9NpvZgqv644bql1GXOYr9mU3igBy0JNQqWc9dXbPI0x4+GM2CJ9ScJylUAas/GrPCjasCdv6jhuhZDRAqnwPSaUS0rwC5TLofCgH9FbeTWYGHvUFjOFNlJ4n1QAfMFeZu3Uh1GkuaKPAB8MlJMZVdqr5mjKXs63v4chIdsOX38Yxz0mmj/nq5M=", 3000, out output, out error);
                 if (output != null && output.Trim() != "")
                 {
-                    var din = output.Split(new string[] { ".exe" }, StringSplitOptions.RemoveEmptyEntries);
+                    var parts = output.Split(new string[] { ".exe" }, StringSplitOptions.RemoveEmptyEntries);
                     //Installation already in progress
-                    if (din.Length >= 4)
+                    if (parts.Length >= 4)
                     {
                         throw new InvalidOperationException("Installation already in progress");
                     }

@@ -53,9 +53,9 @@ namespace LLEAPSimulatorUpdateClient.Helpers
                         }
                     }
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    Log.Info(ex2, "Scrolling exception");
+                    Log.Info(ex, "Scrolling exception");
                 }
             }
         }

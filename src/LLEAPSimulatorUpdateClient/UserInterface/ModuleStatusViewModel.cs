@@ -781,7 +781,7 @@ namespace LLEAPSimulatorUpdateClient.UserInterface
                 return new DelegateCommand(
                     o =>
                     {
-                        dl(o);
+                        StartInstall(o);
                     },
                     o =>
                     {
@@ -912,13 +912,13 @@ namespace LLEAPSimulatorUpdateClient.UserInterface
             });
 
 
-            ModuleViewModel lungboard = new ModuleViewModel()
+            ModuleViewModel convulsionBoard = new ModuleViewModel()
             {
                 IDModule = "ConvulsionBoard",
             };
-            lungboard.UploadProgress = 45;
-            lungboard.State = ModuleViewModel.ModuleState.Uploading;
-            Modules = new ObservableCollection<ModuleViewModel>() { LLEAP, lungboard, baseboard, headboard, legboard, };
+            convulsionBoard.UploadProgress = 45;
+            convulsionBoard.State = ModuleViewModel.ModuleState.Uploading;
+            Modules = new ObservableCollection<ModuleViewModel>() { LLEAP, convulsionBoard, baseboard, headboard, legboard, };
         }
 
         /// <summary>
@@ -1101,7 +1101,7 @@ namespace LLEAPSimulatorUpdateClient.UserInterface
         /// get the .NET files, then start the installation. Any user cancel, or a download dialog
         /// that is not confirmed, returns before StartInstallation, so nothing is installed.
         /// </summary>
-        private void dl(object isQueued)
+        private void StartInstall(object isQueued)
         {
             try
             {
@@ -1233,9 +1233,9 @@ namespace LLEAPSimulatorUpdateClient.UserInterface
 
             }
             // The command parameter only counts when it is a boxed bool. Null or any other type
-            // gives false, so the file integrity check runs.
-            bool skipFileIntegrityCheck = (isQueued as bool?).GetValueOrDefault();
-            _installationController?.StartInstallation(skipFileIntegrityCheck);
+            // gives false, so the install is not taken as a queued one.
+            bool isQueuedInstall = (isQueued as bool?).GetValueOrDefault();
+            _installationController?.StartInstallation(isQueuedInstall);
         }
     }
 }

@@ -264,12 +264,12 @@ namespace LLEAPSimulatorUpdateClient.UserInterface
                         ret = Properties.Resources.Format_Description_UpdateAvailable.Replace("{IDModule}", IDModule).Replace("{AvailableVersion}", AvailableVersion);
                         if (pi != null && pi.firmware != null && pi.firmware.Count > 0)
                         {
-                            List<string> fls = new List<string>();
+                            List<string> firmwareLines = new List<string>();
                             foreach (FirmwareManifest f in pi.firmware)
                             {
-                                fls.Add(f.identifier + ", v" + f.version);
+                                firmwareLines.Add(f.identifier + ", v" + f.version);
                             }
-                            ret += Environment.NewLine + Properties.Resources.Format_Description_FirmwareIncluded.Replace("{Firmware}", string.Join(Environment.NewLine, fls));
+                            ret += Environment.NewLine + Properties.Resources.Format_Description_FirmwareIncluded.Replace("{Firmware}", string.Join(Environment.NewLine, firmwareLines));
                         }
                     });
                     return ret + notes;
