@@ -107,7 +107,7 @@ namespace LLEAPSimulatorUpdateClient
                 // The port defaults to 443 when -port is absent; SetHost also takes a port written
                 // in the host itself.
                 int port = 443;
-                string portString = port.ToString() ?? "";
+                string portString = port.ToString();
                 string sec = "";
                 foreach (var arg in Environment.GetCommandLineArgs())
                 {
@@ -127,12 +127,12 @@ namespace LLEAPSimulatorUpdateClient
                     }
                     if (arg.StartsWith("-port:"))
                     {
-                        portString = arg.Substring("-port:".Length).Trim(); ;
+                        portString = arg.Substring("-port:".Length).Trim();
                         Log.Info("Got port on command line: " + portString);
                     }
                     if (arg.StartsWith("-sec:"))
                     {
-                        sec = arg.Substring("-sec:".Length).Trim(); ;
+                        sec = arg.Substring("-sec:".Length).Trim();
                         Log.Info("Got sec on command line: " + sec);
                     }
                 }
@@ -817,7 +817,7 @@ namespace LLEAPSimulatorUpdateClient
                         State = MainViewState.Idle;
                         // Progress is set to 100 with the error text so the view shows the module
                         // as finished with a failure rather than still running.
-                        _moduleStatusManager.GetServerStatus().modules.First().action_in_progress = "".ToString();
+                        _moduleStatusManager.GetServerStatus().modules.First().action_in_progress = "";
                         _moduleStatusManager.GetServerStatus().modules.First().action_error = ex.ToString();
                         _moduleStatusManager.GetServerStatus().modules.First().action_progress_percent = 100;
                         _moduleStatusManager.GetServerStatus().status = ServiceStatusEnum.error.ToString();
@@ -830,7 +830,7 @@ namespace LLEAPSimulatorUpdateClient
                     ModuleStatus.LegacyModeRebootInfo = false;
                     ModuleStatus.Modules[0].State = ModuleViewModel.ModuleState.Idle;
                     State = MainViewState.Idle;
-                    _moduleStatusManager.GetServerStatus().modules.First().action_in_progress = "".ToString();
+                    _moduleStatusManager.GetServerStatus().modules.First().action_in_progress = "";
                     _moduleStatusManager.GetServerStatus().modules.First().action_error = ex.ToString();
                     _moduleStatusManager.GetServerStatus().modules.First().action_progress_percent = 100;
                     _moduleStatusManager.GetServerStatus().status = ServiceStatusEnum.error.ToString();
@@ -1075,7 +1075,7 @@ namespace LLEAPSimulatorUpdateClient
                                 // Uploads go only through an API instance, which includes
                                 // WebClientAPI; with no _api nothing is sent, yet the item is
                                 // still marked 100.
-                                if ((_api as API) != null)
+                                if (_api != null)
                                 {
                                     var view = ModuleStatus.GetOrCreateModule(i.IDModule, true);
                                     Action<int> uploadProgressAction = pct =>
@@ -1739,7 +1739,7 @@ namespace LLEAPSimulatorUpdateClient
                         ModuleStatus.StartInstallCommand.Execute(true);
                         break;
                     }
-                };
+                }
             }
         }
 
@@ -1753,7 +1753,7 @@ namespace LLEAPSimulatorUpdateClient
 
             var success = await _moduleStatusManager.ClearDotNetFiles();
 
-            Application.Current?.Dispatcher.Invoke((() => ModuleStatus.IsDotNetInstalling = false)) ;
+            Application.Current?.Dispatcher.Invoke(() => ModuleStatus.IsDotNetInstalling = false);
             if (success)
             {
                 var dotnetInstallerStatus = _moduleStatusManager.GetServerStatus().modules?.Where(i =>

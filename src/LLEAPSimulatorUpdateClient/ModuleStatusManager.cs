@@ -513,7 +513,7 @@ namespace LLEAPSimulatorUpdateClient
                             {
                                 try
                                 {
-                                    var updaterSomVersion = Version.Parse(ManagerProvider.LocalModuleFileManager.LocalModules[ModuleStatusManager.Module_LLEAP.ToString()].Manifest.version);
+                                    var updaterSomVersion = Version.Parse(ManagerProvider.LocalModuleFileManager.LocalModules[ModuleStatusManager.Module_LLEAP].Manifest.version);
                                     if (updaterSomVersion.Major < 8)
                                     {
                                         // this way,we'll know without a doubt that someone didn't
@@ -748,7 +748,7 @@ namespace LLEAPSimulatorUpdateClient
             {
                 foreach (var item in localModules)
                 {
-                    if (!viewmodel.LegacyModeRebootInfo || item.Key == ModuleStatusManager.Module_LLEAP.ToString())
+                    if (!viewmodel.LegacyModeRebootInfo || item.Key == ModuleStatusManager.Module_LLEAP)
                     {
                         if (!modulesFound.Contains(item.Key))
                         {
@@ -877,7 +877,7 @@ namespace LLEAPSimulatorUpdateClient
             viewmodel.ServerState = status;
             // Timestamps arrive in ISO form. Replacing 'T' with a space shows them as date and
             // time.
-            viewmodel.OSVersion = serviceStatus.software_environment_version ?? null;
+            viewmodel.OSVersion = serviceStatus.software_environment_version;
             viewmodel.LastWinUpdate = serviceStatus.last_win_update != null ? serviceStatus.last_win_update.Replace("T", " ") : null;
             viewmodel.LastWinUpdateSearch = serviceStatus.last_win_update_search != null ? serviceStatus.last_win_update_search.Replace("T", " ") : null;
             viewmodel.NumUpdatesAvailable = serviceStatus.servicing_status != null && serviceStatus.servicing_status.windows_updates_available != null ? serviceStatus.servicing_status.windows_updates_available.updates_available : 0;
@@ -1187,7 +1187,7 @@ namespace LLEAPSimulatorUpdateClient
         {
             if (viewmodel.IsSimulatorIdle && !viewmodel.IsRebooting && !viewmodel.IsPreparingShown && !viewmodel.IsConnectionProblem && !viewmodel.IsFinalizingShown)
             {
-                ModuleViewModel lleap = viewmodel.GetModule(ModuleStatusManager.Module_LLEAP.ToString());
+                ModuleViewModel lleap = viewmodel.GetModule(ModuleStatusManager.Module_LLEAP);
                 Version.TryParse(lleap?.CurrentVersion, out Version activeVersion);
                 if (activeVersion >= new Version(8, 7))
                 {
@@ -1231,7 +1231,7 @@ namespace LLEAPSimulatorUpdateClient
         {
             if (MainViewModel.StaticState == MainViewModel.MainViewState.Idle && serviceStatus?.modules != null)
             {
-                ModuleViewModel lleapmod = viewmodel.GetModule(ModuleStatusManager.Module_LLEAP.ToString());
+                ModuleViewModel lleapmod = viewmodel.GetModule(ModuleStatusManager.Module_LLEAP);
                 if (lleapmod == null)
                 {
                     Log.Warning("lleapmod was null");
@@ -1438,7 +1438,7 @@ namespace LLEAPSimulatorUpdateClient
                 UpdateBaseboardCommunicationErrorStats(viewmodel, _serviceStatus, ref _communicationIssueShown);
             }
 
-            ModuleViewModel lleapVM = viewmodel.GetModule(ModuleStatusManager.Module_LLEAP.ToString());
+            ModuleViewModel lleapVM = viewmodel.GetModule(ModuleStatusManager.Module_LLEAP);
             // Rescanning is shown while offline when LLEAP has no usable version yet. The version
             // is empty or the placeholder MISSING_VERSION.
             viewmodel.IsRescanningShown = (viewmodel.IsRebooting || viewmodel.IsConnectionProblem) && (string.IsNullOrEmpty(lleapVM?.CurrentVersion) || lleapVM?.CurrentVersion == MISSING_VERSION) && !viewmodel.IsUpdatingWindows;

@@ -47,8 +47,7 @@ namespace LLEAPSimulatorUpdateClient.UserInterface
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            var viewModel = DataContext as ConfirmWindowsUpdateViewModel;
-            viewModel.OnShow();
+            ViewModel.OnShow();
         }
     }
 }

@@ -35,7 +35,7 @@ namespace LLEAPSimulatorUpdateClient.UserInterface
                 {
                     // Setting ForcedUpdate here may raise Checked on other boxes again; these
                     // nested calls only ever clear flags, so they end.
-                    foreach (ModuleViewModel dataContextModule in (DataContext as ModuleStatusViewModel).Modules)
+                    foreach (ModuleViewModel dataContextModule in ViewModel.Modules)
                     {
                         if (dataContextModule.IDModule != "LLEAP")
                         {
@@ -45,7 +45,7 @@ namespace LLEAPSimulatorUpdateClient.UserInterface
                 }
                 if (model.ForcedUpdate && model.IDModule != "LLEAP")
                 {
-                    foreach (ModuleViewModel dataContextModule in (DataContext as ModuleStatusViewModel).Modules)
+                    foreach (ModuleViewModel dataContextModule in ViewModel.Modules)
                     {
                         if (dataContextModule.IDModule == "LLEAP")
                         {

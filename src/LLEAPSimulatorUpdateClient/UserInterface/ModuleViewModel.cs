@@ -589,7 +589,7 @@ namespace LLEAPSimulatorUpdateClient.UserInterface
 
         public LocalModuleFile GetLocalFile()
         {
-            return (_localFile);
+            return _localFile;
         }
 
         public void SetLocalFile(LocalModuleFile file)
