@@ -25,10 +25,10 @@ namespace LLEAPSimulatorUpdateClient.Helpers
             {
                 return true;
             }
-            bool temp = this.canExecute(parameter);
-            if (canExecuteCache != temp)
+            bool canExecuteNow = this.canExecute(parameter);
+            if (canExecuteCache != canExecuteNow)
             {
-                canExecuteCache = temp;
+                canExecuteCache = canExecuteNow;
                 this.CanExecuteChanged?.Invoke(this, new EventArgs());
             }
             return canExecuteCache;
